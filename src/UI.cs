@@ -9,6 +9,8 @@ using System.Windows.Forms;
 
 class Editor : Form {
     public string[] Values;
+    public static readonly string[] Names = { "Název *", "Kategorie", "Výrobce", "Měřítko", "Katalogové číslo", "Pořizovací cena (Kč)",
+            "Aktuální hodnota (Kč)", "Datum (RRRR-MM-DD)", "Stav", "Umístění", "Poznámka" };
 
     protected override void OnShown(EventArgs e) {
         base.OnShown(e);
@@ -55,8 +57,6 @@ class Editor : Form {
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         panel.Controls.Add(table);
-        var names = new[] { "Název *", "Kategorie", "Výrobce", "Měřítko", "Katalogové číslo", "Pořizovací cena (Kč)",
-            "Aktuální hodnota (Kč)", "Datum (RRRR-MM-DD)", "Stav", "Umístění", "Poznámka" };
         for (int i = 0; i < 11; i++) {
             // Kategorie, výrobce, měřítko a stav se doplňují podle hodnot ve sbírce.
             if (new[] { 1, 2, 3, 8 }.Contains(i)) {
@@ -76,7 +76,7 @@ class Editor : Form {
             // The cast holds only because index 10 is not one of the suggested fields.
             if (i == 10) { var note = (TextBox)boxes[i]; note.Multiline = true; note.Height = 68;
                 note.ScrollBars = ScrollBars.Vertical; }
-            table.Controls.Add(Theme.Label(names[i], 10), 0, i);
+            table.Controls.Add(Theme.Label(Names[i], 10), 0, i);
             table.Controls.Add(boxes[i], 1, i);
         }
         photos.Height = 95; photos.Dock = DockStyle.Fill;
@@ -177,4 +177,32 @@ sealed class PhotoCache : IDisposable {
     public void Clear() { foreach (var item in lru) item.Image.Dispose(); entries.Clear(); lru.Clear(); bytes = 0; }
     public void Dispose() { Clear(); }
     sealed class Entry { public string Key; public Bitmap Image; public long Bytes; }
+}
+// Společný vzhled oken: barvy, popisky, tlačítka a vstupní pole.
+static class Theme {
+    public static readonly Color Pale = Color.FromArgb(243, 245, 249), Ink = Color.FromArgb(33, 37, 46), Navy = Color.FromArgb(27, 45, 79),
+        Surface = Color.White, Blue = Color.FromArgb(150, 196, 245), DarkText = Color.FromArgb(16, 33, 61);
+    public static Label Label(string text, float size, bool bold = false) {
+        return new Label { Text = text, AutoSize = true, Margin = new Padding(4, 7, 4, 4),
+            Font = new Font("Segoe UI", size, bold ? FontStyle.Bold : FontStyle.Regular) };
+    }
+    public static Button Button(string text, bool accent) {
+        var b = new Button { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Padding = new Padding(8, 2, 8, 2),
+            BackColor = accent ? Blue : Surface, ForeColor = accent ? DarkText : Ink };
+        b.FlatAppearance.BorderColor = Color.FromArgb(190, 198, 212);
+        return b;
+    }
+    public static void Inputs(Control c) {
+        foreach (Control x in c.Controls) { if (x is TextBoxBase || x is ListControl) { x.BackColor = Color.White; x.ForeColor = Ink; } Inputs(x); }
+    }
+    public static void Window(Form f) { f.ShowIcon = false; f.BackColor = Pale; f.ForeColor = Ink; }
+}
+// Upravitelné pole s nabídkou hodnot, které už ve sbírce jsou.
+sealed class SuggestBox : ComboBox {
+    public SuggestBox() { DropDownStyle = ComboBoxStyle.DropDown; AutoCompleteMode = AutoCompleteMode.SuggestAppend;
+        AutoCompleteSource = AutoCompleteSource.ListItems; }
+    public void SetOptions(IEnumerable<string> options) {
+        Items.Clear(); Items.AddRange(options.Where(o => o != "").Distinct().ToArray<object>());
+    }
+    public void ClearSelection() { SelectionLength = 0; }
 }
