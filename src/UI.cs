@@ -170,6 +170,8 @@ sealed class PhotoCache : IDisposable {
                 lru.RemoveLast(); last.Value.Image.Dispose(); }
             return (Image)bitmap.Clone();
         } catch (ArgumentException) { return null; } catch (IOException) { return null; } catch (UnauthorizedAccessException) { return null; }
+        // GDI+ hlásí poškozený nebo neznámý formát obrázku jako OutOfMemoryException.
+        catch (OutOfMemoryException) { return null; }
     }
     /// <summary>
     /// Copies already returned to callers stay usable after the cache is cleared.

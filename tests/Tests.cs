@@ -84,6 +84,7 @@ public class Tests {
         using (var image = cache.Get(a, 100, 100)) Assert.Equal(new Size(50, 100), image.Size);
         Assert.Equal(2, cache.Loads);
         Assert.Null(cache.Get(Path.Combine(dir, "chybi.png"), 100, 100));
+        var bad = Path.Combine(dir, "vadna.jpg"); File.WriteAllText(bad, "není to obrázek"); Assert.Null(cache.Get(bad, 100, 100));
         cache.Get(b, 4000, 4000).Dispose(); // 4000×3000, 48 MB
         cache.Get(a, 100, 100).Dispose();
         cache.Get(b, 3000, 3000).Dispose(); // 27 MB more: the 48 MB entry is the least recently used
