@@ -33,12 +33,12 @@ sealed class DB : IDisposable
     /// <summary>
     /// Appends a NUL terminator because the native calls read NUL-terminated UTF-8 strings.
     /// </summary>
-    static byte[] U(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
+    static byte[] Utf8(string s) { return Encoding.UTF8.GetBytes(s + "\0"); }
     /// <summary>
     /// Reads a NUL-terminated UTF-8 string from native memory. A null pointer, which SQLite returns
     /// for a NULL column, comes back as an empty string.
     /// </summary>
-    static string S(IntPtr p)
+    static string ReadUtf8(IntPtr p)
     {
         if (p == IntPtr.Zero) return "";
         int n = 0;
@@ -47,11 +47,11 @@ sealed class DB : IDisposable
         Marshal.Copy(p, b, 0, n);
         return Encoding.UTF8.GetString(b);
     }
-    public static string Q(string s) { return "'" + (s ?? "").Replace("'", "''") + "'"; }
+    public static string Quote(string s) { return "'" + (s ?? "").Replace("'", "''") + "'"; }
 
     public DB(string path)
     {
-        if (sqlite3_open(U(path), out db) != 0) throw new Exception("Nelze otevřít databázi.");
+        if (sqlite3_open(Utf8(path), out db) != 0) throw new Exception("Nelze otevřít databázi.");
         // SQLite sets foreign_keys per connection, and ON DELETE CASCADE on photos depends on it.
         // busy_timeout waits up to 5000 ms for a lock instead of failing at once.
         Exec("PRAGMA foreign_keys=ON; PRAGMA busy_timeout=5000;");
@@ -59,9 +59,9 @@ sealed class DB : IDisposable
     public void Exec(string s)
     {
         IntPtr err;
-        int r = sqlite3_exec(db, U(s), IntPtr.Zero, IntPtr.Zero, out err);
+        int r = sqlite3_exec(db, Utf8(s), IntPtr.Zero, IntPtr.Zero, out err);
         // SQLite allocates the message, so it is copied before sqlite3_free releases it.
-        if (r != 0) { string m = S(err); sqlite3_free(err); throw new Exception(m); }
+        if (r != 0) { string m = ReadUtf8(err); sqlite3_free(err); throw new Exception(m); }
     }
     /// <summary>
     /// Parameters are bound through Rows and any rows are discarded.
@@ -71,30 +71,30 @@ sealed class DB : IDisposable
     public List<string[]> Rows(string sql, params string[] args)
     {
         IntPtr st;
-        if (sqlite3_prepare_v2(db, U(sql), -1, out st, IntPtr.Zero) != 0) throw new Exception(S(sqlite3_errmsg(db)));
-        var L = new List<string[]>();
+        if (sqlite3_prepare_v2(db, Utf8(sql), -1, out st, IntPtr.Zero) != 0) throw new Exception(ReadUtf8(sqlite3_errmsg(db)));
+        var rows = new List<string[]>();
         // The statement is finalized even when binding or stepping throws.
         try
         {
             for (int i = 0; i < args.Length; i++)
             {
-                byte[] b = U(args[i] ?? "");
+                byte[] b = Utf8(args[i] ?? "");
                 // The length excludes the NUL. Destructor -1 makes SQLite copy the bytes, because
                 // the managed array may move. A null argument binds as empty text.
-                if (sqlite3_bind_text(st, i + 1, b, b.Length - 1, new IntPtr(-1)) != 0) throw new Exception(S(sqlite3_errmsg(db)));
+                if (sqlite3_bind_text(st, i + 1, b, b.Length - 1, new IntPtr(-1)) != 0) throw new Exception(ReadUtf8(sqlite3_errmsg(db)));
             }
             int r;
             while ((r = sqlite3_step(st)) == 100 /*ROW*/)
             {
                 var a = new string[sqlite3_column_count(st)];
-                for (int i = 0; i < a.Length; i++) a[i] = S(sqlite3_column_text(st, i));
-                L.Add(a);
+                for (int i = 0; i < a.Length; i++) a[i] = ReadUtf8(sqlite3_column_text(st, i));
+                rows.Add(a);
             }
             // Any step result other than DONE means the statement failed.
-            if (r != 101 /*DONE*/) throw new Exception(S(sqlite3_errmsg(db)));
+            if (r != 101 /*DONE*/) throw new Exception(ReadUtf8(sqlite3_errmsg(db)));
         }
         finally { sqlite3_finalize(st); }
-        return L;
+        return rows;
     }
     public void Dispose()
     {

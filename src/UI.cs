@@ -84,7 +84,7 @@ class Editor : Form {
         table.Controls.Add(Theme.Label("Fotografie", 10), 0, 11);
         table.Controls.Add(photos, 1, 11);
         // Ordering by rowid keeps stored photos in insertion order.
-        if (row != null) foreach (var p in store.Db.Rows($"SELECT id,file FROM photos WHERE item={DB.Q(row[0])} ORDER BY rowid")) {
+        if (row != null) foreach (var p in store.Db.Rows($"SELECT id,file FROM photos WHERE item={DB.Quote(row[0])} ORDER BY rowid")) {
             photoIds.Add(p[0]); photos.Items.Add(p[1]);
         }
         var pbar = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoSize = true };
