@@ -74,7 +74,7 @@ sealed class MainWindow : Form {
         var row = Selected;
         if (row != null) {
             var name = Theme.Label(row[1], 15, true); name.MaximumSize = new Size(300, 0); detail.Controls.Add(name);
-            for (int i = 1; i < 11; i++) if (row[i + 1] != "") {
+            for (int i = 1; i < Editor.Names.Length; i++) if (row[i + 1] != "") {
                 var field = Theme.Label(Editor.Names[i] + ": " + row[i + 1], 10); field.MaximumSize = new Size(300, 0); detail.Controls.Add(field); }
             // Stejné pořadí jako v editoru.
             foreach (var p in store.Db.Rows("SELECT file FROM photos WHERE item=? ORDER BY rowid", row[0])) {

@@ -26,7 +26,7 @@ class Editor : Form {
         }));
     }
     public List<string> Incoming = new List<string>(), Removed = new List<string>();
-    Control[] boxes = new Control[11];
+    Control[] boxes = new Control[Names.Length];
     ListBox photos = new ListBox();
     /// <summary>
     /// Runs parallel to photos.Items, index for index; every add and remove must touch both lists.
@@ -57,7 +57,7 @@ class Editor : Form {
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 190));
         table.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         panel.Controls.Add(table);
-        for (int i = 0; i < 11; i++) {
+        for (int i = 0; i < boxes.Length; i++) {
             // Kategorie, výrobce, měřítko a stav se doplňují podle hodnot ve sbírce.
             if (new[] { 1, 2, 3, 8 }.Contains(i)) {
                 var sb = new SuggestBox(); var field = Store.Fields[i];
